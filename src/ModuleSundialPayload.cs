@@ -14,7 +14,7 @@ namespace ProjectSundial
         public bool armed;
 
         [KSPField(isPersistant = true, guiActive = false, guiActiveEditor = true,
-            guiName = "Structural cage"), UI_Toggle(disabledText = "Off", enabledText = "On", scene = UI_Scene.Flight)]
+            guiName = "Structural cage"), UI_Toggle(disabledText = "Off", enabledText = "On", scene = UI_Scene.Editor)]
         public bool cage;
 
         [KSPField(isPersistant = true)]

@@ -92,6 +92,11 @@ namespace ProjectSundial
         /// True only while RenderSettings holds this effect's tint.
         /// </summary>
         bool ambientApplied;
+        /// <summary>
+        /// How many effects have their tint on the scene, and the colour the first of them found.
+        /// </summary>
+        static int ambientTints;
+        static Color sceneAmbient;
         Light flash;
         Transform fireballCore;
         Material fireballMaterial;
@@ -697,12 +702,13 @@ namespace ProjectSundial
             {
                 return;
             }
-            // The scene's own colour is captured only on the first tinted frame. Capturing again
-            // while tinted would take the tint as the new baseline, and it would compound frame
-            // after frame and never be restored.
+            // The scene's own colour is captured only on the first tinted frame of the first effect
+            // to tint. Capturing again while tinted, by this effect or a chained one, would take the
+            // tint as the new baseline, and it would compound and never be restored.
             if (!ambientApplied)
             {
-                ambientBefore = RenderSettings.ambientLight;
+                if (ambientTints++ == 0) sceneAmbient = RenderSettings.ambientLight;
+                ambientBefore = sceneAmbient;
             }
             // Vacuum: hard blue-white; atmosphere: warm amber-white.
             var target = inAtmosphere
@@ -719,8 +725,9 @@ namespace ProjectSundial
             {
                 return;
             }
-            RenderSettings.ambientLight = ambientBefore;
             ambientApplied = false;
+            // Only the last tint to go puts the scene's colour back.
+            if (--ambientTints == 0) RenderSettings.ambientLight = ambientBefore;
         }
 
         void JoltCamera(Vector3 eye)

@@ -68,6 +68,9 @@ namespace ProjectSundial
         private static readonly float[] Lift =
         { .08f, .12f, .17f, .22f, .40f, .52f, .30f, .30f, .52f, .82f, 1f, .58f, .13f };
 
+        // The sample where Lift peaks: the leading crest (Across .87).
+        private const int LeadingCrest = 10;
+
         // Position of a weaker inner band that is partly blended toward the pale crest tone.
         private const float SecondaryCrest = .43f;
         /// <summary>
@@ -187,6 +190,34 @@ namespace ProjectSundial
             }
             observedCamera = true;
             previousOffset = offset;
+        }
+
+        /// <summary>
+        /// The leading crest as Draw last placed it, on the side that faces the eye: its point in the effect's local
+        /// space, its size, and the band's envelope as strength. False while no front is drawn.
+        /// </summary>
+        internal bool TryGetCrest(Vector3 eye, out Vector3 position, out float radius, out float strength)
+        {
+            position = Vector3.zero; radius = 0f;
+            var elapsed = lastElapsed;
+            strength = Mathf.Clamp01(elapsed * 2f) * (1f - Mathf.SmoothStep(.30f, 1f, lastProgress)) * .82f;
+            if (elapsed <= 0f || elapsed >= Duration || strength <= 0f) return false;
+            // Draw's band for the one direction toward the eye, with the same ripples, surface curve and lift.
+            var angle = Mathf.Atan2(eye.z, eye.x);
+            var life = Mathf.Sqrt(lastProgress);
+            var gap = Mathf.Min(lastFront * .78f, range * Mathf.Lerp(.02f, .20f, life));
+            var lift = range * Mathf.Lerp(.0007f, .018f, life);
+            var ripple = Mathf.Sin(angle * 7f + elapsed * .24f);
+            var dustRipple = Mathf.Sin(angle * 19f - elapsed * .31f);
+            var topFront = lastFront + gap * (.06f * ripple + .034f * dustRipple);
+            var file = gap * (.92f + .12f * ripple);
+            var sphereAngle = (topFront - file * (1f - Across[LeadingCrest])) / surfaceRadius;
+            var distance = (float)(Math.Sin(sphereAngle) * surfaceRadius);
+            var rise = (float)((Math.Cos(sphereAngle) - 1.0) * surfaceRadius) + lift * Lift[LeadingCrest] * (.9f + .18f * ripple + .10f * dustRipple);
+            position = new Vector3(Mathf.Cos(angle) * distance, rise, Mathf.Sin(angle) * distance);
+            // The crest's weight (CrestAmount) starts at .61 of the band, so the crest spans its last .39.
+            radius = file * (1f - .61f);
+            return true;
         }
 
         internal void Release() { UnityEngine.Object.Destroy(mesh); }

@@ -248,7 +248,7 @@ namespace ProjectSundial.Example
 
         private bool InFlight()
         {
-            if (HighLogic.LoadedSceneIsFlight && Payload != null) return true;
+            if (HighLogic.LoadedSceneIsFlight) return true;
             output.WriteLine("Not in flight.");
             return false;
         }
@@ -271,7 +271,7 @@ namespace ProjectSundial.Example
         private void Action(string guiName)
         {
             if (!InFlight()) return;
-            BaseAction action = Module.Actions.Find(x => x.guiName == guiName);
+            BaseAction action = Module?.Actions.Find(x => x.guiName == guiName);
             if (action == null)
             {
                 output.WriteLine("No such action.");
@@ -292,7 +292,7 @@ namespace ProjectSundial.Example
         // A save and a load: the payload's persistent fields kept, the part built again from its cfg and started.
         private void Reload()
         {
-            if (!InFlight() || Payload.vessel == null || Payload.State == PartStates.DEAD)
+            if (!InFlight() || Payload == null)
             {
                 output.WriteLine("Nothing to reload.");
                 return;

@@ -233,7 +233,7 @@ namespace ProjectSundial.Example
         private static void AddPart(Vessel vessel, string title, Vector3 offset, Vector3 size)
         {
             var part = new GameObject(title).AddComponent<Part>();
-            part.partInfo = new AvailablePart { name = title, title = title };
+            part.partInfo = new AvailablePart { title = title };
             part.gameObject.AddComponent<BoxCollider>().size = size;
             Join(vessel, part, offset);
         }

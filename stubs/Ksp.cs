@@ -88,15 +88,12 @@ public static class FlightGlobals
 public enum PartStates
 {
     IDLE,
-    ACTIVE,
     DEAD,
 }
 
 public sealed class AvailablePart
 {
-    public string name;
     public string title;
-    public string description;
     public float cost;
 }
 
@@ -157,9 +154,7 @@ public sealed class Part : MonoBehaviour
 
 public enum VesselType
 {
-    Debris,
     SpaceObject,
-    Probe,
     Relay,
     Lander,
     Ship,
@@ -204,9 +199,6 @@ public sealed class CameraManager
     public enum CameraMode
     {
         Flight,
-        Map,
-        External,
-        IVA,
     }
 }
 
@@ -299,9 +291,6 @@ public static class Planetarium
 public enum ScreenMessageStyle
 {
     UPPER_LEFT,
-    UPPER_CENTER,
-    UPPER_RIGHT,
-    LOWER_CENTER,
 }
 
 public static class ScreenMessages

@@ -41,7 +41,6 @@ public class KSPAction : Attribute
 [Flags]
 public enum UI_Scene
 {
-    None = 0,
     Flight = 1,
     Editor = 2,
     All = Flight | Editor,
@@ -67,25 +66,18 @@ public class KSPActionParam
 [Flags]
 public enum StartState
 {
-    None = 0,
     Editor = 1,
-    PreLaunch = 2,
-    Landed = 4,
     Flying = 8,
 }
 
 public enum ModifierStagingSituation
 {
     CURRENT,
-    UNSTAGED,
-    STAGED,
 }
 
 public enum ModifierChangeWhen
 {
     FIXED,
-    STAGED,
-    CONSTANTLY,
 }
 
 public interface IPartMassModifier
@@ -361,8 +353,7 @@ public static class PartLoader
         var part = root.AddComponent<Part>();
         part.partInfo = new AvailablePart
         {
-            name = cfg.GetValue("name"), title = cfg.GetValue("title"), description = cfg.GetValue("description"),
-            cost = float.Parse(cfg.GetValue("cost") ?? "0", CultureInfo.InvariantCulture),
+            title = cfg.GetValue("title"), cost = float.Parse(cfg.GetValue("cost") ?? "0", CultureInfo.InvariantCulture),
         };
         part.mass = float.Parse(cfg.GetValue("mass") ?? "0", CultureInfo.InvariantCulture);
         var model = new GameObject("model");

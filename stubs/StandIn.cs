@@ -47,8 +47,6 @@ public static class StandIn
         }
     }
 
-    public static IEnumerable<GameObject> Objects() => objects.ToArray();
-
     /// <summary>
     /// One frame of dt seconds: Update, the flight parts' modules' OnUpdate, LateUpdate, the cameras' callbacks,
     /// OnGUI with a Repaint event, then the destroys asked for.
@@ -56,7 +54,6 @@ public static class StandIn
     public static void Frame(float dt = 0.02f)
     {
         Time.deltaTime = dt;
-        Time.time += dt;
         Time.unscaledTime += dt;
         if (HighLogic.LoadedSceneIsFlight) UniversalTime += dt;
         GUI.Drawn.Clear();
@@ -98,7 +95,7 @@ public static class StandIn
         components.Clear();
         objects.Clear();
         Printed.Clear();
-        Time.deltaTime = Time.time = Time.unscaledTime = 0f;
+        Time.deltaTime = Time.unscaledTime = 0f;
         UniversalTime = 0;
         Tremor = 0f;
         FlightGlobals.Bodies.Clear();

@@ -30,7 +30,6 @@ namespace UnityEngine
 
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -176,10 +175,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public static void print(object message)
-        {
-            Debug.Log(message);
-        }
     }
 
     public sealed class Transform : Component
@@ -191,10 +186,6 @@ namespace UnityEngine
         public Vector3 localPosition = Vector3.zero;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 position
         {
@@ -210,7 +201,6 @@ namespace UnityEngine
 
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 forward => rotation * Vector3.forward;
 
         public void SetPositionAndRotation(Vector3 worldPosition, Quaternion worldRotation)
         {
@@ -247,8 +237,6 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(unrotated.x / localScale.x, unrotated.y / localScale.y, unrotated.z / localScale.z);
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     }

@@ -389,8 +389,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, colors.Length);
         }
 
-        public Color32 GetPixel32(int x, int y) => pixels[y * width + x];
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) readable = false;
@@ -404,7 +402,6 @@ namespace UnityEngine
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp,
     }
 
@@ -419,16 +416,12 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot,
-        Directional,
         Point,
     }
 
     public enum LightShadows
     {
         None,
-        Hard,
-        Soft,
     }
 
     public static class RenderSettings
@@ -480,7 +473,6 @@ namespace UnityEngine
 
     public enum EventType
     {
-        Layout,
         Repaint,
     }
 
@@ -501,7 +493,6 @@ namespace UnityEngine
     {
         UseGlobal,
         Ignore,
-        Collide,
     }
 
     public static class Physics
@@ -561,7 +552,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
     }
 
@@ -583,8 +573,6 @@ namespace UnityEngine.Rendering
 
     public enum AmbientMode
     {
-        Skybox,
-        Trilight,
         Flat,
     }
 }

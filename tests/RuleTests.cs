@@ -109,7 +109,7 @@ namespace ProjectSundial.Tests
             var session = Session.CountingDown("Mun", 1000);
             session.Run("wait 10.1", "watch Bunker", "wait 0.1");
 
-            Assert.DoesNotContain(StandIn.Objects(), o => o.name == "SundialCameraAnchor");
+            Assert.Empty(StandIn.Live<SundialCameraHold>());
             Assert.DoesNotContain("Camera hold ended", session.Run("wait 33"));
             Assert.Equal("Bunker", FlightCamera.fetch.Target.gameObject.name);
         }

@@ -148,6 +148,19 @@ namespace ProjectSundial.Tests
         }
 
         [Fact]
+        public void VacuumBurstLaysAGroundGlowOnlyOverAnAtmosphere()
+        {
+            int Quads(string body, int altitude)
+            {
+                Session.CountingDown(body, altitude).Run("wait 13");
+                Vector3[] vertices = Session.Named<MeshFilter>(Session.Effects().First(), "Sundial vacuum burst").sharedMesh.vertices;
+                return Enumerable.Range(0, vertices.Length / 4).Count(q => vertices.Skip(q * 4).Take(4).Any(v => v.sqrMagnitude > 0f));
+            }
+
+            Assert.Equal(Quads("Mun", 1000) + 1, Quads("Kerbin", 80000));
+        }
+
+        [Fact]
         public void BurstQuadsPastCapacityAreDropped()
         {
             new Session("launch Mun 1000");

@@ -174,7 +174,7 @@ namespace ProjectSundial.Example
             CelestialBody body = moon ? mun : kerbin;
             // The active vessel sits at the origin, over the body's pole, so local up is world up.
             body.position = new Vector3d(0, -(body.Radius + altitude), 0);
-            mun.position = moon ? mun.position : new Vector3d(1.2e7, 0, 0);
+            (moon ? kerbin : mun).position = new Vector3d(1.2e7, 0, 0);
 
             Vessel sundial = AddVessel("Sundial", body, Vector3.zero, 0, altitude, VesselType.Ship);
             Payload = AddPayload(sundial, craft);

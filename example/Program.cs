@@ -301,11 +301,9 @@ namespace ProjectSundial.Example
             Module.Save(saved.AddNode("MODULE"));
             output.WriteLine("Saved:\n" + saved);
             Vessel vessel = Payload.vessel;
-            Vector3 offset = Payload.transform.localPosition;
             vessel.parts.Remove(Payload);
             Object.Destroy(Payload.gameObject);
-            Payload = PartLoader.Build(cfg, saved);
-            Join(vessel, Payload, offset);
+            Payload = AddPayload(vessel, saved);
             Payload.ModulesOnStart(StartState.Flying);
             StandIn.Frame(FrameTime);
             ShowPart();

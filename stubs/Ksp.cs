@@ -112,7 +112,7 @@ public sealed class Part : MonoBehaviour
         return null;
     }
 
-    // The part's own mass with what its modules add, as the editor and flight show it.
+    // What the part's modules add to its own mass, as the game sums it for the editor and flight.
     public float GetModuleMass(float defaultMass, ModifierStagingSituation situation = ModifierStagingSituation.CURRENT)
     {
         float added = 0f;

@@ -282,9 +282,8 @@ namespace UnityEngine
         {
             get
             {
-                if (sharedMesh == null) return new Bounds(Vector3.zero, Vector3.zero);
-                sharedMesh.RecalculateBounds();
-                return sharedMesh.bounds;
+                // Setting a mesh's triangles already fits its bounds to its vertices.
+                return sharedMesh == null ? new Bounds(Vector3.zero, Vector3.zero) : sharedMesh.bounds;
             }
         }
     }

@@ -152,12 +152,14 @@ namespace ProjectSundial
 
         private void OnDestroy()
         {
-            // A mesh made with new Mesh is not freed along with its GameObject, so it is destroyed
-            // here. The material is left alone.
+            // A mesh made with new Mesh is not freed along with its GameObject, so the frame's and
+            // the collider's are destroyed here. The material is left alone.
             if (frame != null)
             {
                 MeshFilter filter = frame.GetComponent<MeshFilter>();
                 if (filter != null && filter.sharedMesh != null) Destroy(filter.sharedMesh);
+                MeshCollider cageCollider = frame.GetComponent<MeshCollider>();
+                if (cageCollider != null && cageCollider.sharedMesh != null) Destroy(cageCollider.sharedMesh);
             }
         }
 

@@ -10,6 +10,7 @@ namespace ProjectSundial
     internal sealed class SundialCameraHold : MonoBehaviour
     {
         private Transform follow;
+        private bool ended;
 
         internal static void Pin(Transform burst)
         {
@@ -39,6 +40,7 @@ namespace ProjectSundial
                 transform.SetPositionAndRotation(follow.position, follow.rotation);
                 return;
             }
+            if (ended) return;
 
             Vessel vessel = FlightGlobals.ActiveVessel;
             bool handBack = vessel != null && vessel.loaded && vessel.state != Vessel.State.DEAD && vessel.parts != null && vessel.parts.Count > 0;
@@ -47,9 +49,9 @@ namespace ProjectSundial
                 + (handBack ? ", handing the camera back." : ", leaving the camera on the anchor."));
             if (handBack)
                 FlightCamera.SetTarget(vessel);
-            // The hand-back and its log run once, because disabling stops Update. The anchor stays
-            // where the burst was last seen.
-            enabled = false;
+            // The hand-back and its log run once. Update keeps running, so the anchor, left where the
+            // burst was last seen, still removes itself once the camera is aimed elsewhere.
+            ended = true;
         }
     }
 }

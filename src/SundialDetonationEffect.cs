@@ -904,7 +904,7 @@ namespace ProjectSundial
                 streakColor = Color.Lerp(streakColor,
                     new Color(0.55f, 0.14f, 0.08f),
                     Mathf.Clamp01(delay * 2f - 1f));
-                streakColor.a = 0.9f * (1f - Mathf.SmoothStep(0.55f, 1f, delay)) *
+                streakColor.a = 0.9f * (1f - Mathf.SmoothStep(0f, 1f, (delay - 0.55f) / 0.45f)) *
                     Mathf.Clamp01(age / 0.08f);
                 burst.Streak(position, tail,
                     sixthPixel * (0.7f + 0.6f * particle.y), eye, streakColor);
@@ -1071,7 +1071,7 @@ namespace ProjectSundial
                 color.a = response * (0.82f + 0.15f * unit.w);
                 // This spreads per-puff brightness from the two uniform values; only puffs that
                 // land above 0.55 glow.
-                var lit = Mathf.SmoothStep(0.55f, 0.95f, Mathf.Repeat(unit.w * 37.1f + unit.y * 11.7f, 1f));
+                var lit = Mathf.SmoothStep(0f, 1f, (Mathf.Repeat(unit.w * 37.1f + unit.y * 11.7f, 1f) - 0.55f) / 0.4f);
                 // Subsurface: base-adjacent bulges lit from within.
                 WritePuff(count++, position, capHeight, color,
                     unit.w * 360f + seconds * 15f,
@@ -1096,7 +1096,7 @@ namespace ProjectSundial
                 var color = bright;
                 color.a = crownReveal * (0.8f + 0.15f * unit.y);
                 var lit = Mathf.SmoothStep(
-                    0.6f, 0.95f, Mathf.Repeat(unit.y * 29.3f + unit.w * 7.9f, 1f));
+                    0f, 1f, (Mathf.Repeat(unit.y * 29.3f + unit.w * 7.9f, 1f) - 0.6f) / 0.35f);
                 WritePuff(count++, position, thickness, color,
                     unit.y * 360f + seconds * 6f, lightness * 0.6f * lit, 0f);
             }

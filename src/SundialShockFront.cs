@@ -122,11 +122,11 @@ namespace ProjectSundial
             // Width of the band behind the front, growing as the front travels.
             var gap = Mathf.Min(front * .78f, range * Mathf.Lerp(.02f, .20f, life));
             // Fades in over the first half second and out from 30% progress to the end.
-            var envelope = Mathf.Clamp01(elapsed * 2f) * (1f - Mathf.SmoothStep(.30f, 1f, progress)) * .82f;
+            var envelope = Mathf.Clamp01(elapsed * 2f) * (1f - Mathf.SmoothStep(0f, 1f, (progress - .30f) / .70f)) * .82f;
             // The crest starts nearly flat and rises as it spreads.
             var lift = range * Mathf.Lerp(.0007f, .018f, life);
             // Over the first 14 seconds, the tones cool from hot orange toward grey dust.
-            var dust = .85f * (1f - Mathf.SmoothStep(0f, 14f, elapsed));
+            var dust = .85f * (1f - Mathf.SmoothStep(0f, 1f, elapsed / 14f));
             var gas = Color.Lerp(new Color(.69f, .59f, .46f), new Color(.98f, .66f, .38f), dust);
             var ice = Color.Lerp(new Color(.92f, .92f, .88f), new Color(1f, .90f, .74f), dust * .7f);
             for (var segment = 0; segment < Segments; segment++)
@@ -200,7 +200,7 @@ namespace ProjectSundial
         {
             position = Vector3.zero; radius = 0f;
             var elapsed = lastElapsed;
-            strength = Mathf.Clamp01(elapsed * 2f) * (1f - Mathf.SmoothStep(.30f, 1f, lastProgress)) * .82f;
+            strength = Mathf.Clamp01(elapsed * 2f) * (1f - Mathf.SmoothStep(0f, 1f, (lastProgress - .30f) / .70f)) * .82f;
             if (elapsed <= 0f || elapsed >= Duration || strength <= 0f) return false;
             // Draw's band for the one direction toward the eye, with the same ripples, surface curve and lift.
             var angle = Mathf.Atan2(eye.z, eye.x);

@@ -129,9 +129,10 @@ public static class StandIn
 
     private static void DestroyObject(GameObject gameObject)
     {
-        foreach (Transform child in gameObject.transform.children.ToArray()) DestroyObject(child.gameObject);
+        // As in the engine, a parent's OnDestroy runs before its children's, so it still finds them.
         foreach (Component component in gameObject.components.ToArray())
             if (!(component is Transform)) DestroyComponent(component, gameObject.activeInHierarchy);
+        foreach (Transform child in gameObject.transform.children.ToArray()) DestroyObject(child.gameObject);
         gameObject.transform.SetParent(null, false);
         gameObject.transform.destroyed = true;
         gameObject.destroyed = true;

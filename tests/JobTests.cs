@@ -152,6 +152,10 @@ namespace ProjectSundial.Tests
             Assert.Equal(new[] { "Luminous fireball", "Sundial curved shock front", "Sundial heat haze",
                 "Sundial textured fireball halo" }, Session.Shown(effect).OrderBy(n => n).ToArray());
             Assert.True(Session.Named<Light>(effect, "Sundial shock wave light").enabled);
+            // Three seconds in, the front holds its full strength and its gas still glows orange.
+            Assert.Equal(2.4f * .82f, Session.Named<Light>(effect, "Sundial shock wave light").intensity, 3);
+            Color32[] tones = Session.Named<MeshFilter>(effect, "Sundial curved shock front").sharedMesh.colors32;
+            Assert.True(tones.Max(c => c.r - c.b) > 100);
 
             session.Run("wait 10");
             Assert.Contains("Sundial animated cloud", Session.Shown(effect));

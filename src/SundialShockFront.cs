@@ -123,6 +123,7 @@ namespace ProjectSundial
             var gap = Mathf.Min(front * .78f, range * Mathf.Lerp(.02f, .20f, life));
             // Fades in over the first half second and out from 30% progress to the end.
             var envelope = Mathf.Clamp01(elapsed * 2f) * (1f - Mathf.SmoothStep(0f, 1f, (progress - .30f) / .70f)) * .82f;
+            lastEnvelope = envelope;
             // The crest starts nearly flat and rises as it spreads.
             var lift = range * Mathf.Lerp(.0007f, .018f, life);
             // Over the first 14 seconds, the tones cool from hot orange toward grey dust.
@@ -200,7 +201,8 @@ namespace ProjectSundial
         {
             position = Vector3.zero; radius = 0f;
             var elapsed = lastElapsed;
-            strength = Mathf.Clamp01(elapsed * 2f) * (1f - Mathf.SmoothStep(0f, 1f, (lastProgress - .30f) / .70f)) * .82f;
+            // Draw leaves lastEnvelope as it was when it draws nothing, but then elapsed is out of range.
+            strength = lastEnvelope;
             if (elapsed <= 0f || elapsed >= Duration || strength <= 0f) return false;
             // Draw's band for the one direction toward the eye, with the same ripples, surface curve and lift.
             var angle = Mathf.Atan2(eye.z, eye.x);
@@ -229,6 +231,6 @@ namespace ProjectSundial
         private readonly Color32[] colors = new Color32[Segments * Across.Length];
         private readonly double surfaceRadius; private readonly float range;
         private bool observedCamera, passedCamera;
-        private float previousOffset, previousFront, lastElapsed, lastProgress, lastFront;
+        private float previousOffset, previousFront, lastElapsed, lastProgress, lastFront, lastEnvelope;
     }
 }

@@ -65,7 +65,7 @@ namespace ProjectSundial
                 string.Format("KSP damage radius in atmosphere: {0:0} m\n", blastRadius) +
                 string.Format("KSP damage radius in vacuum: {0:0} m",
                     vacuumBlastRadius) +
-                (!vacuumShielding ? string.Empty : " (parts behind other parts are shielded)") +
+                (vacuumShielding ? " (parts behind other parts are shielded)" : string.Empty) +
                 cageNote;
         }
 
@@ -301,7 +301,7 @@ namespace ProjectSundial
 
             // Collect first, then destroy.
             List<Part> parts = new List<Part>();
-            List<ModuleSundialPayload> armedPayloads = new List<ModuleSundialPayload>();
+            List<ModuleSundialPayload> chainedPayloads = new List<ModuleSundialPayload>();
             foreach (Vessel other in FlightGlobals.VesselsLoaded)
             {
                 if (other == null || other.packed || other.mainBody != planet) continue;
@@ -319,7 +319,7 @@ namespace ProjectSundial
                     ModuleSundialPayload payload = otherPart.FindModuleImplementing<ModuleSundialPayload>();
                     // Undetonated payloads are not exploded here but detonated in turn at the end,
                     // each from its own position.
-                    if (payload != null && !payload.detonated) armedPayloads.Add(payload);
+                    if (payload != null && !payload.detonated) chainedPayloads.Add(payload);
                     else parts.Add(otherPart);
                 }
             }
@@ -391,7 +391,7 @@ namespace ProjectSundial
             ScreenMessages.PostScreenMessage(message, 4f, ScreenMessageStyle.UPPER_LEFT);
 
             // Other payloads caught in the blast go off as well.
-            foreach (ModuleSundialPayload payload in armedPayloads)
+            foreach (ModuleSundialPayload payload in chainedPayloads)
             {
                 // Each chained payload runs a full Detonate, so chain depth equals recursion
                 // depth.

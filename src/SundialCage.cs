@@ -54,17 +54,16 @@ namespace ProjectSundial
                 // Fall back to KSP's built-in diffuse shader when the part has no material to borrow.
                 Shader shader = Shader.Find("KSP/Diffuse");
                 if (shader == null) return;
-                Material fallback = new Material(shader);
-                fallback.color = new Color(0.60f, 0.54f, 0.32f);
-                material = fallback;
+                material = new Material(shader);
+                material.color = new Color(0.60f, 0.54f, 0.32f);
             }
-            int dockingLayer = artTransform.gameObject.layer;
+            int cageLayer = artTransform.gameObject.layer;
             Collider hullCollider = artTransform.GetComponentInChildren<Collider>(true);
             // The cage takes the layer of the first hull collider found, so its own collider sits
             // on that layer too.
-            if (hullCollider != null) dockingLayer = hullCollider.gameObject.layer;
+            if (hullCollider != null) cageLayer = hullCollider.gameObject.layer;
             GameObject root = new GameObject("Sundial structural cage");
-            root.layer = dockingLayer;
+            root.layer = cageLayer;
             // Passing false keeps local coordinates, so every constant below is in the model's
             // local space.
             root.transform.SetParent(artTransform, false);
@@ -240,8 +239,7 @@ namespace ProjectSundial
                     triangles.AddRange(new[] { Sides, Sides + i, Sides + i + 1 });
                 }
             }
-            Mesh collision = new Mesh { name = "Sundial cage collider", vertices = vertices, triangles = triangles.ToArray() };
-            return collision;
+            return new Mesh { name = "Sundial cage collider", vertices = vertices, triangles = triangles.ToArray() };
         }
     }
 }

@@ -76,14 +76,14 @@ namespace ProjectSundial
                 var vertex = sorted * 4;
                 var radians = flare.Rotation * Mathf.Deg2Rad; var cos = Mathf.Cos(radians); var sin = Mathf.Sin(radians);
                 // Spin each flare within the screen plane of its camera-facing quad.
-                var privateU = (right * cos + up * sin) * flare.Diameter;
-                var privateV = (up * cos - right * sin) * flare.Diameter;
+                var axisU = (right * cos + up * sin) * flare.Diameter;
+                var axisV = (up * cos - right * sin) * flare.Diameter;
                 var color = (Color32)flare.Color;
                 for (var corner = 0; corner < 4; corner++)
                 {
                     // Corners sit at ±0.5 of each axis, so a diameter of 10 gives a quad 10 units
                     // wide.
-                    vertices[vertex + corner] = flare.Center + privateU * (Corners[corner].x - .5f) + privateV * (Corners[corner].y - .5f);
+                    vertices[vertex + corner] = flare.Center + axisU * (Corners[corner].x - .5f) + axisV * (Corners[corner].y - .5f);
                     colors[vertex + corner] = color;
                 }
             }

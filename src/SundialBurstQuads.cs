@@ -229,7 +229,7 @@ namespace ProjectSundial
                     {
                         // uu runs 0 at the tail to 1 at the head; vv runs 0 to 1 across the
                         // streak's 128 rows.
-                        float uu = (x + 0.5f) / 256f;
+                        float uu = (x + 0.5f) / size;
                         float vv = (y + 0.5f) / 128f;
                         float e = (vv - 0.5f) / 0.13f;
                         float limb = Mathf.Exp(-e * e) * Mathf.Pow(uu, 1.7f);

@@ -46,9 +46,9 @@ namespace ProjectSundial
                     var vertex = sample * Segments + segment;
                     uvs[vertex] = new Vector2(Across[sample], (float)segment / Segments);
                     if (sample == Across.Length - 1) continue;
-                    var nextSample = sample * Segments + nextSegment;
-                    triangles[tri++] = vertex; triangles[tri++] = nextSample; triangles[tri++] = vertex + Segments;
-                    triangles[tri++] = nextSample; triangles[tri++] = nextSample + Segments; triangles[tri++] = vertex + Segments;
+                    var nextVertex = sample * Segments + nextSegment;
+                    triangles[tri++] = vertex; triangles[tri++] = nextVertex; triangles[tri++] = vertex + Segments;
+                    triangles[tri++] = nextVertex; triangles[tri++] = nextVertex + Segments; triangles[tri++] = vertex + Segments;
                 }
             }
             mesh.uv = uvs; mesh.triangles = triangles;
@@ -136,8 +136,8 @@ namespace ProjectSundial
                 var ripple = Mathf.Sin(angle * 7f + elapsed * .24f);
                 var dustRipple = Mathf.Sin(angle * 19f - elapsed * .31f);
                 var topFront = front + gap * (.06f * ripple + .034f * dustRipple);
-                var file = gap * (.92f + .12f * ripple);
-                var width = .83f + .17f * ripple;
+                var bandWidth = gap * (.92f + .12f * ripple);
+                var crestOpacity = .83f + .17f * ripple;
                 for (var sample = 0; sample < Across.Length; sample++)
                 {
                     var normalized = Across[sample];
@@ -145,17 +145,17 @@ namespace ProjectSundial
                     // hugs a sphere centred at (0, -surfaceRadius, 0). With a radius of 600000 and
                     // an arc of 60000, the angle is 0.1, the distance about 59900 and the drop
                     // about 3000.
-                    var sphereAngle = (topFront - file * (1f - normalized)) / surfaceRadius;
+                    var sphereAngle = (topFront - bandWidth * (1f - normalized)) / surfaceRadius;
                     var distance = (float)(Math.Sin(sphereAngle) * surfaceRadius);
                     var rise = (float)((Math.Cos(sphereAngle) - 1.0) * surfaceRadius) + lift * Lift[sample] * (.9f + .18f * ripple + .10f * dustRipple);
                     var index = sample * Segments + segment;
                     vertices[index] = new Vector3(direction.x * distance, rise, direction.y * distance);
                     var crest = CrestAmount[sample];
-                    var crestOpacity = .66f + .25f * Mathf.Sin(angle * 13f + normalized * 12f - elapsed * .35f) + .09f * dustRipple;
+                    var wakeOpacity = .66f + .25f * Mathf.Sin(angle * 13f + normalized * 12f - elapsed * .35f) + .09f * dustRipple;
                     var color = Color.Lerp(gas, ice, ToneBlend[sample]);
-                    // Toward the leading crest, opacity follows the wide ripple; behind it, the
-                    // finer crestOpacity pattern.
-                    color.a = envelope * Opacity[sample] * Mathf.Lerp(crestOpacity, width, crest);
+                    // Toward the leading crest, opacity follows the wide crestOpacity ripple; behind
+                    // it, the finer wakeOpacity pattern.
+                    color.a = envelope * Opacity[sample] * Mathf.Lerp(wakeOpacity, crestOpacity, crest);
                     colors[index] = color;
                 }
             }
@@ -182,9 +182,9 @@ namespace ProjectSundial
             {
                 passedCamera = true;
                 // Height above the surface, negative below it.
-                var radius = (float)(Math.Sqrt(horizontal * horizontal + vertical * vertical) - surfaceRadius);
+                var height = (float)(Math.Sqrt(horizontal * horizontal + vertical * vertical) - surfaceRadius);
                 // Strongest for a camera close to the ground and near the origin.
-                var altitudeNearness = Mathf.SmoothStep(1f, 0f, Mathf.Clamp01(Mathf.Abs(radius) / (range * .4f)));
+                var altitudeNearness = Mathf.SmoothStep(1f, 0f, Mathf.Clamp01(Mathf.Abs(height) / (range * .4f)));
                 // On the ground halfway out, the strength is 1 × .65.
                 var feltRange = Mathf.Lerp(.92f, .38f, distance / range);
                 SundialShockShake.Play(altitudeNearness * feltRange);
@@ -212,13 +212,13 @@ namespace ProjectSundial
             var ripple = Mathf.Sin(angle * 7f + elapsed * .24f);
             var dustRipple = Mathf.Sin(angle * 19f - elapsed * .31f);
             var topFront = lastFront + gap * (.06f * ripple + .034f * dustRipple);
-            var file = gap * (.92f + .12f * ripple);
-            var sphereAngle = (topFront - file * (1f - Across[LeadingCrest])) / surfaceRadius;
+            var bandWidth = gap * (.92f + .12f * ripple);
+            var sphereAngle = (topFront - bandWidth * (1f - Across[LeadingCrest])) / surfaceRadius;
             var distance = (float)(Math.Sin(sphereAngle) * surfaceRadius);
             var rise = (float)((Math.Cos(sphereAngle) - 1.0) * surfaceRadius) + lift * Lift[LeadingCrest] * (.9f + .18f * ripple + .10f * dustRipple);
             position = new Vector3(Mathf.Cos(angle) * distance, rise, Mathf.Sin(angle) * distance);
             // The crest's weight (CrestAmount) starts at .61 of the band, so the crest spans its last .39.
-            radius = file * (1f - .61f);
+            radius = bandWidth * (1f - .61f);
             return true;
         }
 

@@ -150,7 +150,7 @@ namespace ProjectSundial
             effect.altitude = body.GetAltitude(center);
             effect.inAtmosphere = !IsVacuum(body, effect.altitude);
             // The visual radius is never below 100, and the fireball radius is never below 1.
-            effect.visualRadius = Mathf.Max(AtmosphereDuration, visualRadius);
+            effect.visualRadius = Mathf.Max(100f, visualRadius);
             effect.fireballRadius = Mathf.Max(1f, fireballRadius);
             if (effect.inAtmosphere)
             {
@@ -182,7 +182,7 @@ namespace ProjectSundial
             var worldPosition = body.GetWorldSurfacePosition(latitude, longitude, altitude);
             var normal = (Vector3)(worldPosition - body.position).normalized;
             transform.SetPositionAndRotation(
-                (Vector3)worldPosition, Quaternion.FromToRotation(Vector3.up, normal));
+                worldPosition, Quaternion.FromToRotation(Vector3.up, normal));
         }
 
         void InitializeVisuals()
@@ -595,10 +595,10 @@ namespace ProjectSundial
             var eye = camera != null
                 ? transform.InverseTransformPoint(camera.transform.position)
                 : Vector3.back * visualRadius;
-            var camForFlash = CameraManager.Instance;
+            var manager = CameraManager.Instance;
             // Only the flight camera gets the veil, the shake and the flight-view shock front.
-            bool flightView = camera != null && camForFlash != null &&
-                camForFlash.currentCameraMode == CameraManager.CameraMode.Flight;
+            bool flightView = camera != null && manager != null &&
+                manager.currentCameraMode == CameraManager.CameraMode.Flight;
             UpdateFlashVeil(eye, flightView);
             var right = camera != null
                 ? transform.InverseTransformDirection(camera.transform.right)
@@ -758,7 +758,7 @@ namespace ProjectSundial
             {
                 return fallback;
             }
-            return transform.InverseTransformDirection((Vector3)direction.normalized).normalized;
+            return transform.InverseTransformDirection(direction.normalized).normalized;
         }
 
         void UpdateFlashVeil(Vector3 eye, bool flightView)
@@ -818,22 +818,21 @@ namespace ProjectSundial
             // Close viewers must not inflate the artificial flash.
             var flashSize = Mathf.Max(scale * 0.55f,
                 Mathf.Min(distance * 0.075f, scale * 6f));
-            var age = this.age;
             burst.Begin();
             if (lightsAtmosphere)
             {
                 // Gradient between a blue-white glow at the ground and a
                 // purple tint.
-                var overPulse = Mathf.Clamp01(age / 0.25f) *
+                var groundPulse = Mathf.Clamp01(age / 0.25f) *
                     (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - 0.5f) / 8f)));
-                var overColor = Color.Lerp(
+                var groundColor = Color.Lerp(
                     new Color(0.6f, 0.76f, 1f), new Color(0.78f, 0.62f, 1f),
                     Mathf.Clamp01(age / 5f));
-                overColor.a = 0.38f * overPulse;
+                groundColor.a = 0.38f * groundPulse;
                 // Local down points toward the ground, so this glow lies at ground level beneath
                 // the burst.
                 burst.Flat(Vector3.down * groundDrop, flashSize * 3.2f,
-                    SundialBurstQuads.GlowRegion, overColor);
+                    SundialBurstQuads.GlowRegion, groundColor);
             }
             var flashTime = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age / 2.8f));
             var burstColor = Color.Lerp(new Color(0.8f, 0.9f, 1f),
@@ -878,7 +877,7 @@ namespace ProjectSundial
             }
             // Streak width follows viewing distance (0.12 %) so distant streaks keep a visible
             // width, and it is never below 1.2 % of flashSize.
-            var sixthPixel = Mathf.Max(flashSize * 0.012f,
+            var streakWidth = Mathf.Max(flashSize * 0.012f,
                 distance * 0.0012f);
             for (var index = 0; index < VacuumStreaks; index++)
             {
@@ -887,7 +886,7 @@ namespace ProjectSundial
                 // Each streak's colour clock ends at 10 to 14 s and its front at 12 to 18 s,
                 // staggered per streak by particle.y. Streaks are skipped until the head is past 1
                 // unit.
-                var delay = Mathf.Clamp01(age / (10f + 4f * particle.y));
+                var colorClock = Mathf.Clamp01(age / (10f + 4f * particle.y));
                 var front = 1f - Mathf.Pow(1f - Mathf.Clamp01(age / (12f + 6f * particle.y)), 2.4f);
                 var head = reach * front;
                 if (head < 1f)
@@ -897,17 +896,17 @@ namespace ProjectSundial
                 // The length shrinks from 0.28 to 0.04 of reach as the front slows down.
                 var length = reach * (0.04f + 0.24f * Mathf.Sqrt(1f - front));
                 var direction = SphereDirection(particle);
-                var tail = direction * head;
-                var position = direction * Mathf.Max(0f, head - length);
+                var tip = direction * head;
+                var tail = direction * Mathf.Max(0f, head - length);
                 var streakColor = Color.Lerp(new Color(1f, 0.97f, 0.88f),
-                    new Color(1f, 0.55f, 0.18f), Mathf.Clamp01(delay * 2f));
+                    new Color(1f, 0.55f, 0.18f), Mathf.Clamp01(colorClock * 2f));
                 streakColor = Color.Lerp(streakColor,
                     new Color(0.55f, 0.14f, 0.08f),
-                    Mathf.Clamp01(delay * 2f - 1f));
-                streakColor.a = 0.9f * (1f - Mathf.SmoothStep(0f, 1f, (delay - 0.55f) / 0.45f)) *
+                    Mathf.Clamp01(colorClock * 2f - 1f));
+                streakColor.a = 0.9f * (1f - Mathf.SmoothStep(0f, 1f, (colorClock - 0.55f) / 0.45f)) *
                     Mathf.Clamp01(age / 0.08f);
-                burst.Streak(position, tail,
-                    sixthPixel * (0.7f + 0.6f * particle.y), eye, streakColor);
+                burst.Streak(tail, tip,
+                    streakWidth * (0.7f + 0.6f * particle.y), eye, streakColor);
             }
             var wispPhase = Mathf.Clamp01((age - 0.3f) / 1.5f) *
                 (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - 6f) / 24f)));
@@ -930,16 +929,15 @@ namespace ProjectSundial
 
         int RenderFireball()
         {
-            var phaseEnd = CloudHandoffEnd;
-            if (age >= phaseEnd)
+            if (age >= CloudHandoffEnd)
             {
                 return 0;
             }
             var growthTime = inAtmosphere ? FireballPeakTime : 2.5f;
             var radius = FireballVisualRadius();
             var color01 = Mathf.Clamp01((age - growthTime * 0.55f) /
-                (phaseEnd - growthTime * 0.55f));
-            var fade = 1f - Mathf.Clamp01((age - growthTime) / (phaseEnd - growthTime));
+                (CloudHandoffEnd - growthTime * 0.55f));
+            var fade = 1f - Mathf.Clamp01((age - growthTime) / (CloudHandoffEnd - growthTime));
             var center = Vector3.zero;
             var width = radius;
             var height = radius;
@@ -1014,29 +1012,29 @@ namespace ProjectSundial
             for (var index = 0; index < ColumnPuffs; index++)
             {
                 var unit = distribution[FirePuffs + index];
-                // The 120 here must match ColumnPuffs: (index + 0.5) / 120 spreads the column
-                // puffs evenly over 0..1 of the column height, and the time term then scrolls them
-                // upward, wrapping back to the base.
-                var angle = Mathf.Repeat((index + 0.5f) / 120f + seconds *
+                // (index + 0.5) / ColumnPuffs spreads the column puffs evenly over 0..1 of the
+                // column height, and the time term then scrolls them upward, wrapping back to the
+                // base.
+                var height01 = Mathf.Repeat((index + 0.5f) / ColumnPuffs + seconds *
                     (0.02f + 0.01f * unit.w), 1f);
-                var swirl = Mathf.Atan2(unit.z, unit.x) + angle * 1.6f + seconds * 0.1f;
-                // (1 - a)^4 widens the base and a^6 the top. ratio is about 0.30 at the base, 0.16
-                // halfway and 0.22 at the top.
-                var basis = (1f - angle) * (1f - angle);
+                var swirl = Mathf.Atan2(unit.z, unit.x) + height01 * 1.6f + seconds * 0.1f;
+                // (1 - height01)^4 widens the base and height01^6 the top. ratio is about 0.30 at
+                // the base, 0.16 halfway and 0.22 at the top.
+                var basis = (1f - height01) * (1f - height01);
                 basis *= basis;
-                var outer = angle * angle * angle;
+                var outer = height01 * height01 * height01;
                 outer *= outer;
                 var ratio = 0.15f + 0.15f * basis + 0.07f * outer;
                 // The square root of a uniform value gives an even spread over the disc's area.
                 var horizontal = radius * ratio * Mathf.Sqrt(unit.w);
-                var waveRadius = radius * 0.03f * angle *
-                    (Mathf.Sin(angle * 8f - seconds * 0.3f) + 1f);
+                var waveRadius = radius * 0.03f * height01 *
+                    (Mathf.Sin(height01 * 8f - seconds * 0.3f) + 1f);
                 var position = new Vector3(
                     Mathf.Cos(swirl) * horizontal + waveRadius,
-                    (crownTop + depth * 0.12f) * angle,
+                    (crownTop + depth * 0.12f) * height01,
                     Mathf.Sin(swirl) * horizontal);
-                var color = Color.Lerp(dirty, mid, angle * 0.4f);
-                color.a = response * (0.8f + 0.15f * Mathf.Sin(angle * Mathf.PI));
+                var color = Color.Lerp(dirty, mid, height01 * 0.4f);
+                color.a = response * (0.8f + 0.15f * Mathf.Sin(height01 * Mathf.PI));
                 var size = radius * (0.17f + 0.11f * unit.y + 0.08f * basis);
                 WritePuff(count++, position, size, color,
                     unit.w * 360f + seconds * 8f,

@@ -21,9 +21,9 @@ namespace ProjectSundial.Example
 
         private readonly ConfigNode cfg;
         private readonly TextWriter output;
-        // Each effect's frames so far, and its number in the order they showed.
-        private readonly Dictionary<SundialDetonationEffect, int> effects = new Dictionary<SundialDetonationEffect, int>();
-        private readonly Dictionary<SundialDetonationEffect, int> effectNumbers = new Dictionary<SundialDetonationEffect, int>();
+        // Each effect's number in the order they showed, and its frames so far.
+        private readonly Dictionary<SundialDetonationEffect, (int Number, int Frames)> effects =
+            new Dictionary<SundialDetonationEffect, (int Number, int Frames)>();
         private int effectCount;
         // The payload's persistent fields as the editor left them: the craft that is launched.
         private ConfigNode craft;
@@ -346,15 +346,14 @@ namespace ProjectSundial.Example
         {
             foreach (SundialDetonationEffect effect in StandIn.Live<SundialDetonationEffect>())
             {
-                effects.TryGetValue(effect, out int seen);
-                effects[effect] = seen + 1;
+                if (!effects.TryGetValue(effect, out var seen)) seen = (++effectCount, 0);
+                effects[effect] = (seen.Number, seen.Frames + 1);
                 // One line when it shows, then every 5 s of its life.
-                if (seen == 0) effectNumbers[effect] = ++effectCount;
-                if (seen % 250 == 0) Say(Describe(effect, effectNumbers[effect], seen * FrameTime));
+                if (seen.Frames % 250 == 0) Say(Describe(effect, seen.Number, seen.Frames * FrameTime));
             }
             foreach (SundialDetonationEffect gone in effects.Keys.Where(e => e == null).ToList())
             {
-                Say(string.Format("Effect {0} ended after {1:0.0} s.", effectNumbers[gone], effects[gone] * FrameTime));
+                Say(string.Format("Effect {0} ended after {1:0.0} s.", effects[gone].Number, effects[gone].Frames * FrameTime));
                 effects.Remove(gone);
             }
         }
